@@ -175,6 +175,13 @@ namespace jalroVex.jrcs
 		{
 		}
 
+		// The default host encoding, code page 1252, is there only once the code-pages provider is
+		// registered.
+		static JConnection()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		// Finalizer just calls Dispose
 		~JConnection()
 		{

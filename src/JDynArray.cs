@@ -10,7 +10,7 @@ namespace jalroVex.jrcs
 	/// JDynArray is a dynamic array data structure.
 	/// </summary>
 	[Serializable]
-	public sealed class JDynArray
+	public sealed class JDynArray : ISerializable
 	{
 		[Flags]
 		private enum DynArrayFlags
@@ -686,9 +686,11 @@ namespace jalroVex.jrcs
 						return bufStr.Substring(pos, bufStr.Length - pos);
 					}
 				}
-				// Moves past the found delimiter; a delimiter of more than one character is still
-				// skipped by only one position.
-				last += 1;
+				// Past the last delimiter there is no further field; otherwise move past the whole
+				// delimiter.
+				if (last < 0)
+					break;
+				last += delim.Length;
 				if (last >= bufStr.Length)
 					break;
 			}
@@ -1746,8 +1748,8 @@ namespace jalroVex.jrcs
 			// marks.
 			object newData = data.Length > 0 ? new Index(data, this) : null;
 
-			// Strip trailing nulls
-			for (; t[deepestPlane] == 0; deepestPlane--);
+			// Strip trailing nulls, stopping at the attribute plane
+			for (; deepestPlane > 0 && t[deepestPlane] == 0; deepestPlane--);
 
 			if (deepestPlane < 0)
 				deepestPlane++;
@@ -1931,10 +1933,10 @@ namespace jalroVex.jrcs
 		/// <returns></returns>
 		private int GetBranchLen(ArrayList idxVec)
 		{
-			// Starts at one for a trailing mark; each nested vector subtracts one so that a
-			// sub-branch does not add a second trailing mark, and Length then removes the last
-			// one.
-			int total = 1; // delim on end
+			// Counts a mark after each entry (one for an empty vector); each nested vector
+			// subtracts one so that a sub-branch does not add a second trailing mark, and Length
+			// then removes the last one.
+			int total = Math.Max(idxVec.Count, 1);
 			// Go through each level (from root) recursively
 			for (int i = 0; i < idxVec.Count; i++)
 			{

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using jalroVex.Runtime;
 
 namespace jalroVex.jrcs
 {
@@ -39,11 +38,11 @@ namespace jalroVex.jrcs
 			StringBuilder str = new StringBuilder();
 			str.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n");
 			str.Append("<jcml src=\"client\" type=\"");
-			str.Append(type == JRequestType.REQUEST? "req" : "termin");
+			str.Append(type == JRequestType.RQT_REQUEST? "req" : "termin");
 			str.Append("\">\n");
 			// Only a request names the target object and command; a termination carries only data
 			// elements.
-			if (type == JRequestType.REQUEST) 
+			if (type == JRequestType.RQT_REQUEST) 
 			{
 				// objref
 				str.Append("\t<obj>");
@@ -62,7 +61,7 @@ namespace jalroVex.jrcs
 				// A set encoder overrides every parameter's own encoding tag.
 				if(encoder != null)
 				{
-					encStr = encTypes[(int)JEncoding.ENCODERPLUGIN];    
+					encStr = encTypes[(int)JEncoding.ET_ENCRYPTED];    
 				}
 				else
 				{

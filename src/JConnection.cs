@@ -25,7 +25,7 @@ namespace jalroVex.jrcs
 
 		private const int ENC_BLOCK_LEN=64;
 
-		private static byte[] encModulus=new byte[]{
+		internal static byte[] encModulus=new byte[]{
 			(byte)0x88, (byte)0xa0, (byte)0x9a, (byte)0x7f,
 			(byte)0x05, (byte)0x2c, (byte)0x34, (byte)0x5a, 
 			(byte)0xe1, (byte)0xec, (byte)0xd5, (byte)0x4d,
@@ -44,7 +44,7 @@ namespace jalroVex.jrcs
 			(byte)0xf5, (byte)0x84, (byte)0xd4, (byte)0x15,
 		};
 
-		private static byte[] encGenerator=new byte[]{
+		internal static byte[] encGenerator=new byte[]{
 			(byte)0x00, (byte)0x90, (byte)0x03, (byte)0xfd,
 			(byte)0x97, (byte)0xbe, (byte)0x80, (byte)0x86, 
 			(byte)0x11, (byte)0x2c, (byte)0xf8, (byte)0x64,

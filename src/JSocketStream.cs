@@ -58,9 +58,9 @@ namespace jalroVex.jrcs
 				}
 				timedout = true;
 				// Only the low 24 bits of timeout count, taken as seconds and turned into
-				// microseconds for Poll (5 becomes 5,000,000); a negative timeout waits without
-				// limit.
-				if (!sock.Poll((timeout < 0) ? -1 : ((timeout & 0xffffff) * 1000), SelectMode.SelectRead)) {
+				// microseconds for Poll (5 becomes 5,000,000, at most Int32.MaxValue); a negative
+				// timeout waits without limit.
+				if (!sock.Poll((timeout < 0) ? -1 : (int)System.Math.Min((timeout & 0xffffff) * 1000000L, int.MaxValue), SelectMode.SelectRead)) {
 					break;
 				}
 			}
@@ -88,7 +88,7 @@ namespace jalroVex.jrcs
 			sock.Available.ToString();
 
 			do {
-				if (sock.Poll((timeout < 0) ? -1 : ((timeout & 0xffffff) * 1000), SelectMode.SelectWrite)) {
+				if (sock.Poll((timeout < 0) ? -1 : (int)System.Math.Min((timeout & 0xffffff) * 1000000L, int.MaxValue), SelectMode.SelectWrite)) {
 					int available = sock.Send(buffer, offset + n, count - n, SocketFlags.None);
 					n += available;
 				} else {

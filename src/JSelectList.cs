@@ -125,7 +125,7 @@ namespace jalroVex.jrcs
 		/// <summary>
 		/// beginning of select list flag
 		/// </summary>
-		private bool isBOL;
+		private bool isBOL = true;
 
 		/// <summary>
 		/// end of select list flag

@@ -69,12 +69,9 @@ namespace JrcsServer
 					thread.Start();
 				}
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
-				// The listener was stopped.
-			}
-			catch (ObjectDisposedException)
-			{
+				// The listener was stopped, perhaps before this thread began to accept.
 			}
 		}
 
@@ -106,19 +103,6 @@ namespace JrcsServer
 		public void Dispose()
 		{
 			listener.Stop();
-		}
-	}
-
-	/// <summary>
-	/// What an account keeps in memory.
-	/// </summary>
-	internal sealed class Account
-	{
-		internal readonly string Name;
-
-		internal Account(string name)
-		{
-			Name = name;
 		}
 	}
 }

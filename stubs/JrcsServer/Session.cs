@@ -73,12 +73,19 @@ namespace JrcsServer
 					}
 				}
 			}
-			catch (IOException)
+			catch (Exception)
 			{
-				// The client went away.
+				// The client went away, or sent what the stand-in cannot read: the session ends.
 			}
 			finally
 			{
+				if (account != null)
+				{
+					lock (account)
+					{
+						account.UnlockAll(this, null);
+					}
+				}
 				stream.Close();
 			}
 		}
@@ -176,7 +183,10 @@ namespace JrcsServer
 			}
 			if (handle != 0)
 			{
-				return DispatchObject(handle, function, args);
+				lock (account)
+				{
+					return DispatchObject(handle, function, args);
+				}
 			}
 			switch (function)
 			{
@@ -195,6 +205,14 @@ namespace JrcsServer
 					return One(Conversions.Convert(Arg(args, 0), Arg(args, 1), false));
 				case "execute":
 					return Execute(args);
+			}
+			lock (account)
+			{
+				string[] values = DataFunction(function, args);
+				if (values != null)
+				{
+					return values;
+				}
 			}
 			throw new JException(JErrorConstants.JE_INVALID_FUNCTION_CALL);
 		}
@@ -266,15 +284,22 @@ namespace JrcsServer
 				case "SLEEP":
 					Thread.Sleep(IntArg(words, 1) * 1000);
 					break;
+				case "CREATE-FILE":
+					lock (account)
+					{
+						account.CreateFile(Arg(words, 1));
+					}
+					break;
+				case "CREATE-INDEX":
+					lock (account)
+					{
+						account.OpenFile(Arg(words, 1)).Indexes[Arg(words, 2)] = IntArg(words, 3);
+					}
+					break;
 				default:
 					output.Append("Verb " + verb + " not found\n");
 					break;
 			}
-		}
-
-		private string[] DispatchObject(int handle, string function, string[] args)
-		{
-			throw new JException(JErrorConstants.JE_INVALID_HANDLE);
 		}
 
 		private static string[] One(object value)

@@ -4,7 +4,8 @@ using jalroVex.jrcs;
 namespace Example
 {
 	/// <summary>
-	/// Signs in to a jrcs server, prints its facts, converts a value both ways and signs out.
+	/// Signs in to a jrcs server, prints its facts, converts a value both ways, lists a file it
+	/// makes through a captured command and signs out.
 	/// Arguments: host, port, user, password, account.
 	/// </summary>
 	public static class Program
@@ -25,6 +26,13 @@ namespace Example
 				Console.WriteLine("Date: " + date + " = " + shown + " = " + conn.IConv(shown, "D"));
 				Console.WriteLine("Time: " + conn.Time);
 				Console.WriteLine("Version: " + conn.jalroVexVersion.Extract(1) + " " + conn.jalroVexVersion.Extract(2));
+				conn.Execute("CREATE-FILE EXAMPLE");
+				using (JFile file = conn.OpenFile("EXAMPLE"))
+				{
+					file.Write("1", new JDynArray("one"));
+					file.Write("2", new JDynArray("two"));
+				}
+				Console.Write(conn.Execute("LIST EXAMPLE", JExecFlags.EXEC_GET_CAPTURE).CaptureString);
 				conn.Close();
 			}
 			return 0;

@@ -1124,11 +1124,10 @@ namespace jalroVex.jrcs
 				string retStr=null;
 				JSelectList retList=null;
 				int resultCount = 0;
-				if ((flags & JExecFlags.EXEC_GET_CAPTURE)!=0)
-				{
-					int captureHandle = reply[resultCount++].GetInt();
-					captBuf = new JCapture(captureHandle, this);
-				}
+				// The capture handle always comes first, as the request always asks for it.
+				int captureHandle = reply[resultCount++].GetInt();
+				captBuf = new JCapture(captureHandle, this);
+				captBuf.BlockSize = blockSize;
 				if ((flags & JExecFlags.EXEC_GET_RETURNSTRING)!=0)
 				{
 					retStr = reply[resultCount++].GetString();

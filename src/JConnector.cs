@@ -65,18 +65,37 @@ namespace jalroVex.jrcs
 		}
 
 		/// <summary>
-		/// Sends a request and returns the server's reply to it.
+		/// Sends a request and returns the server's reply to it. Terminal output that comes first
+		/// goes to the TermIOHandler, and each prompt is answered with its Input.
 		/// </summary>
 		/// <exception cref="JException">Thrown with the server's code when the reply reports an
 		/// error.</exception>
 		internal JReply ExecuteRequest(JRequest request)
 		{
-			request.Encoder = encoder;
 			Send(request);
-			JReply reply = reader.GetNextReply();
-			if (reply == null)
+			JReply reply;
+			while (true)
 			{
-				throw new JException(JErrorConstants.JE_CONN_CLOSED_BY_HOST);
+				reply = reader.GetNextReply();
+				if (reply == null)
+				{
+					throw new JException(JErrorConstants.JE_CONN_CLOSED_BY_HOST);
+				}
+				if (reply.GetType() == JReplyType.RPT_OUTPUT)
+				{
+					ioHandler.Output(reply[0].GetString());
+				}
+				else if (reply.GetType() == JReplyType.RPT_PROMPT)
+				{
+					// Data 1 is the longest answer the server takes, 0 for no limit.
+					JRequest answer = new JRequest(JRequestType.RQT_TERMIN, "", 0);
+					answer.AddParm(new JParm(ioHandler.Input(reply[0].GetInt()), conn.HostCharacterEncoding));
+					Send(answer);
+				}
+				else
+				{
+					break;
+				}
 			}
 			if (reply.GetCode() != 0)
 			{
@@ -101,6 +120,7 @@ namespace jalroVex.jrcs
 
 		private void Send(JRequest request)
 		{
+			request.Encoder = encoder;
 			byte[] text = Encoding.UTF8.GetBytes(request.ToString());
 			reader.StreamReader.BaseStream.Write(text, 0, text.Length);
 		}

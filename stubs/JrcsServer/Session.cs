@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using jalroVex.jrcs;
 using Org.Mentalis.Security.Cryptography;
@@ -204,11 +203,15 @@ namespace JrcsServer
 				case "oconv":
 					return One(Conversions.Convert(Arg(args, 0), Arg(args, 1), false));
 				case "execute":
-					return Execute(args);
+					return Execute(args, false);
+				case "execute_and_store":
+					return Execute(args, true);
+				case "call":
+					return Call(args);
 			}
 			lock (account)
 			{
-				string[] values = DataFunction(function, args);
+				string[] values = DataFunction(function, args) ?? TransactionFunction(function, args);
 				if (values != null)
 				{
 					return values;
@@ -257,49 +260,6 @@ namespace JrcsServer
 			account = server.GetAccount(Arg(args, 2));
 			port = server.NextPort();
 			return One(port);
-		}
-
-		/// <summary>
-		/// Runs a command: flags, command[, list handle]; answers the values the flags ask for.
-		/// </summary>
-		private string[] Execute(string[] args)
-		{
-			int flags = IntArg(args, 0);
-			StringBuilder output = new StringBuilder();
-			RunCommand(Arg(args, 1), output);
-			List<string> values = new List<string>();
-			if ((flags & 1) != 0)
-			{
-				values.Add(output.ToString());
-			}
-			return values.ToArray();
-		}
-
-		private void RunCommand(string command, StringBuilder output)
-		{
-			string[] words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-			string verb = words.Length > 0 ? words[0].ToUpperInvariant() : "";
-			switch (verb)
-			{
-				case "SLEEP":
-					Thread.Sleep(IntArg(words, 1) * 1000);
-					break;
-				case "CREATE-FILE":
-					lock (account)
-					{
-						account.CreateFile(Arg(words, 1));
-					}
-					break;
-				case "CREATE-INDEX":
-					lock (account)
-					{
-						account.OpenFile(Arg(words, 1)).Indexes[Arg(words, 2)] = IntArg(words, 3);
-					}
-					break;
-				default:
-					output.Append("Verb " + verb + " not found\n");
-					break;
-			}
 		}
 
 		private static string[] One(object value)

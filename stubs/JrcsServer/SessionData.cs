@@ -39,6 +39,11 @@ namespace JrcsServer
 			return NewHandle(new KeyList { Entries = new Queue<string[]>(entries), Index = index });
 		}
 
+		private int NewList(List<string> keys)
+		{
+			return NewList(keys.ConvertAll(key => new string[] { key }), false);
+		}
+
 		/// <summary>
 		/// The functions of the session object, handle 0, that work on the account's data.
 		/// </summary>
@@ -56,7 +61,7 @@ namespace JrcsServer
 					{
 						throw new JException(JErrorConstants.JE_LIST_NOT_FOUND);
 					}
-					return One(NewList(saved.ConvertAll(key => new string[] { key }), false));
+					return One(NewList(saved));
 				case "delete_list":
 					if (!account.Lists.Remove(Arg(args, 0)))
 					{
@@ -100,6 +105,10 @@ namespace JrcsServer
 			{
 				values = CommonFunction((object[])target, function, args);
 			}
+			else if (target is Capture)
+			{
+				values = CaptureFunction((Capture)target, function, args);
+			}
 			if (values == null)
 			{
 				throw new JException(JErrorConstants.JE_INVALID_FUNCTION_CALL);
@@ -128,6 +137,7 @@ namespace JrcsServer
 					return None;
 				case "delete":
 					account.CheckLock(this, file, Arg(args, 0));
+					Keep(file, args[0]);
 					if (!file.Records.Remove(args[0]))
 					{
 						throw new JException(JErrorConstants.JE_RECORD_NOT_FOUND);
@@ -147,7 +157,7 @@ namespace JrcsServer
 					return None;
 				case "select":
 				case "sselect":
-					return One(NewList(SelectKeys(file, function == "sselect"), false));
+					return One(NewList(SelectKeys(file, function == "sselect")));
 				case "get_index":
 					int attribute = IndexAttribute(file, Arg(args, 0));
 					return One(args[0] + JDynArray.AM + attribute + JDynArray.AM + file.IndexEntries(attribute, "").Count);
@@ -157,14 +167,14 @@ namespace JrcsServer
 			return null;
 		}
 
-		private static List<string[]> SelectKeys(DataFile file, bool sorted)
+		private static List<string> SelectKeys(DataFile file, bool sorted)
 		{
 			List<string> keys = new List<string>(file.Records.Keys);
 			if (sorted)
 			{
 				keys.Sort(string.CompareOrdinal);
 			}
-			return keys.ConvertAll(key => new string[] { key });
+			return keys;
 		}
 
 		private string ReadRecord(DataFile file, string key, bool locking, bool wait)
@@ -184,6 +194,7 @@ namespace JrcsServer
 		private void WriteRecord(DataFile file, string key, string record, bool unlock)
 		{
 			account.CheckLock(this, file, key);
+			Keep(file, key);
 			file.Records[key] = record;
 			if (unlock)
 			{

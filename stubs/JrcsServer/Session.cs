@@ -24,7 +24,6 @@ namespace JrcsServer
 		private static readonly string[] None = new string[0];
 
 		private Server server;
-		private Socket socket;
 		private NetworkStream stream;
 		private StreamReader input;
 		private Account account;
@@ -40,7 +39,6 @@ namespace JrcsServer
 		internal Session(Server server, Socket socket)
 		{
 			this.server = server;
-			this.socket = socket;
 			stream = new NetworkStream(socket, true);
 			input = new StreamReader(stream, new UTF8Encoding(false));
 		}

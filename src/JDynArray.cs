@@ -1751,9 +1751,6 @@ namespace jalroVex.jrcs
 			// Strip trailing nulls, stopping at the attribute plane
 			for (; deepestPlane > 0 && t[deepestPlane] == 0; deepestPlane--);
 
-			if (deepestPlane < 0)
-				deepestPlane++;
-
 			// All positions zero means the whole array is replaced by the data.
 			if (deepestPlane == 0 && t[deepestPlane] == 0)
 			{

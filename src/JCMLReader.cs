@@ -132,18 +132,16 @@ sealed class JCMLReader
 	}
 
 	/// <summary>
-	///		Finds the next start document. This might just skip over one element.
+	///		Skips what is left of a failed reply, up to and including its closing tag, and clears the
+	///		end mark so that the next reply can be read.
 	/// </summary>
 	private void FindDocStart()
 	{
-		while(!reader.EOF)
+		char[] rest = new char[1024];
+		while (streamReader.Read(rest, 0, rest.Length) > 0)
 		{
-			if(! reader.Read())
-				return;
-
-			if(reader.NodeType == XmlNodeType.Document)
-				return;
 		}
+		streamReader.Reset();
 	}
 
 	/// <summary>
@@ -162,6 +160,7 @@ sealed class JCMLReader
 			
 			if (parseError != 0) {
 				FindDocStart();
+				reader = new XmlTextReader(streamReader);
 			}
 			
 			parseError = JErrorConstants.JE_NO_ERROR;
@@ -176,6 +175,10 @@ sealed class JCMLReader
 					case XmlNodeType.Element:
 						{
 							StartElement(reader.Name);
+							// A self-closing element gives no EndElement node, so it ends here.
+							if (reader.IsEmptyElement) {
+								EndElement(reader.Name);
+							}
 							break;
 						}
 
@@ -192,6 +195,8 @@ sealed class JCMLReader
 						}
 					
 					case XmlNodeType.Text:
+					case XmlNodeType.Whitespace:
+					case XmlNodeType.SignificantWhitespace:
 						{
 							stringBuf.Append(reader.Value);
 							break;
@@ -203,14 +208,16 @@ sealed class JCMLReader
 					throw new JException(parseError);
 				}
 			} while (!end);
-			// The end mark is cleared only after a complete reply.
+			// The end mark is cleared here after a complete reply, and by FindDocStart after a
+			// failed one.
 			streamReader.Reset();
 		} catch (JException) {
 			// Codes already set pass through unchanged; any other failure, such as malformed XML
-			// or a failed cast, becomes an invalid reply format.
+			// or a failed cast, becomes an invalid reply format, whose rest the next call skips.
 			throw;
 		} catch {
-			throw new JException(JErrorConstants.JE_PARSE_INVALID_REPLY_FORMAT);
+			parseError = JErrorConstants.JE_PARSE_INVALID_REPLY_FORMAT;
+			throw new JException(parseError);
 		}
 		return reply;
 	}

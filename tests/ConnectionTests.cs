@@ -143,5 +143,23 @@ namespace jalroVex.jrcs.Tests
 			conn.PasswordEncryptionLevel = JEncryptionLevel.ENC_OFF;
 			Assert.Equal(expected, Code(() => conn.Open(StandIn.Host, peer.Port, "U", "P", "TEST")));
 		}
+
+		[Fact]
+		public void ReadsOnAfterAMalformedReplyAndTakesSelfClosingData()
+		{
+			using Peer peer = Peer.Answer(
+				"<jcml type=\"reply\"><stat id=\"0\"></stat><data enc=\"esc\">5</data></jcml>",
+				"<jcml type=\"reply\"><stat id=\"x\"></stat><data enc=\"esc\">1</data></jcml>",
+				"<jcml type=\"reply\"><stat id=\"0\"></stat><data enc=\"esc\">ABC</data></jcml>",
+				"<jcml type=\"reply\"><stat id=\"0\"></stat><data enc=\"esc\"/></jcml>",
+				"<jcml type=\"reply\"><stat id=\"0\"></stat></jcml>");
+			using JConnection conn = new JConnection();
+			conn.DataEncryptionLevel = JEncryptionLevel.ENC_OFF;
+			conn.PasswordEncryptionLevel = JEncryptionLevel.ENC_OFF;
+			conn.Open(StandIn.Host, peer.Port, "U", "P", "TEST");
+			Assert.Equal(JErrorConstants.JE_PARSE_INVALID_REPLY_FORMAT, Code(() => conn.OConv("abc", "MCU")));
+			Assert.Equal("ABC", conn.OConv("abc", "MCU"));
+			Assert.Equal("", conn.OConv("", "MCU"));
+		}
 	}
 }

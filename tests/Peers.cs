@@ -31,7 +31,7 @@ namespace jalroVex.jrcs.Tests
 
 	/// <summary>
 	/// A peer on a free loopback port for one client: it either passes the traffic on to a server
-	/// and keeps what the client sent, or answers the client's first request with a fixed reply.
+	/// and keeps what the client sent, or answers the client's requests in turn with fixed replies.
 	/// </summary>
 	internal sealed class Peer : IDisposable
 	{
@@ -70,7 +70,7 @@ namespace jalroVex.jrcs.Tests
 			return peer;
 		}
 
-		internal static Peer Answer(string reply)
+		internal static Peer Answer(params string[] replies)
 		{
 			Peer peer = new Peer();
 			Task.Run(() =>
@@ -78,11 +78,15 @@ namespace jalroVex.jrcs.Tests
 				Socket client = peer.listener.AcceptSocket();
 				byte[] buffer = new byte[4096];
 				StringBuilder request = new StringBuilder();
-				while (!request.ToString().Contains("</jcml>"))
+				foreach (string reply in replies)
 				{
-					request.Append(Encoding.UTF8.GetString(buffer, 0, client.Receive(buffer)));
+					while (!request.ToString().Contains("</jcml>"))
+					{
+						request.Append(Encoding.UTF8.GetString(buffer, 0, client.Receive(buffer)));
+					}
+					request.Clear();
+					client.Send(Encoding.UTF8.GetBytes(reply));
 				}
-				client.Send(Encoding.UTF8.GetBytes(reply));
 			});
 			return peer;
 		}

@@ -522,6 +522,10 @@ namespace jalroVex.jrcs
 			int[] t = BuildTuple(amc, vmc, svmc);
 			ValidatePositive(t);
 
+			// All positions zero gives the whole array.
+			if (t[0] == 0)
+				return StringVal;
+
 			// prepare index
 			GenIndex();
 
@@ -971,10 +975,12 @@ namespace jalroVex.jrcs
 				Compact();
 				if ((index < 0) || (index >= buf.Length))
 					throw new IndexOutOfRangeException();
+				char old = buf[index];
 				buf[index] = value;
 				
-				// If setting a delimiter, discount indexing
-				if (Array.IndexOf(delims, value, 0, delims.Length) >= 0)
+				// If setting or overwriting a delimiter, discount indexing
+				if ((Array.IndexOf(delims, value, 0, delims.Length) >= 0)
+					|| (Array.IndexOf(delims, old, 0, delims.Length) >= 0))
 				{
 					flags &= ~DynArrayFlags.DAF_INDEXED;
 				}

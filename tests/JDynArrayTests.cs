@@ -50,6 +50,8 @@ namespace jalroVex.jrcs.Tests
 
 			d[1] = JDynArray.VM;
 			Assert.Equal("b", d.Extract(1, 2));
+			d[1] = 'x';
+			Assert.Equal("axb", d.Extract(1, 1));
 			Assert.Throws<System.IndexOutOfRangeException>(() => d[11]);
 		}
 
@@ -97,9 +99,10 @@ namespace jalroVex.jrcs.Tests
 		}
 
 		[Fact]
-		public void ReplacingAtPositionZeroReplacesTheWholeArray()
+		public void ReplacingAndExtractingAtPositionZeroTakeTheWholeArray()
 		{
 			JDynArray d = new JDynArray(M("a^b"));
+			Assert.Equal(M("a^b"), d.Extract(0));
 			d.Replace(M("p]q"), 0);
 			Assert.Equal(M("p]q"), d.StringVal);
 			Assert.Equal("q", d.Extract(1, 2));

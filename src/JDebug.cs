@@ -20,6 +20,11 @@ namespace jalroVex.jrcs
 			}
 			catch
 			{
+				// Streams opened before the failure are closed, not left holding their files.
+				if (outS != null)
+					outS.Close();
+				if (inS != null)
+					inS.Close();
 				outS = null;
 				inS = null;
 				debugS = null;

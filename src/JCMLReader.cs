@@ -154,8 +154,8 @@ sealed class JCMLReader
 		// just after the previous </jcml>.
 		reply = null;
 		parserStack.Clear();
-		reader = new XmlTextReader(streamReader);
 		try {
+			reader = new XmlTextReader(streamReader);
 			//	If the last call to this method did not complete successfully, jump ahead to the next element.
 			
 			if (parseError != 0) {
@@ -211,9 +211,13 @@ sealed class JCMLReader
 			// The end mark is cleared here after a complete reply, and by FindDocStart after a
 			// failed one.
 			streamReader.Reset();
-		} catch (JException) {
+		} catch (JException e) {
 			// Codes already set pass through unchanged; any other failure, such as malformed XML
 			// or a failed cast, becomes an invalid reply format, whose rest the next call skips.
+			// A reply that timed out is skipped too when it comes late.
+			if (e.Code == JErrorConstants.JE_REQUEST_TIMED_OUT) {
+				parseError = e.Code;
+			}
 			throw;
 		} catch {
 			parseError = JErrorConstants.JE_PARSE_INVALID_REPLY_FORMAT;

@@ -116,6 +116,8 @@ namespace jalroVex.jrcs.Tests
 			conn.Execute("SLEEP 1");
 			conn.Timeout = 1;
 			Assert.Equal(JErrorConstants.JE_REQUEST_TIMED_OUT, Code(() => conn.Execute("SLEEP 3")));
+			conn.Timeout = 5;
+			Assert.Equal("ABC", conn.OConv("abc", "MCU"));
 		}
 
 		[Fact]

@@ -155,13 +155,12 @@ sealed class JCMLReader
 		reply = null;
 		parserStack.Clear();
 		try {
-			reader = new XmlTextReader(streamReader);
 			//	If the last call to this method did not complete successfully, jump ahead to the next element.
 			
 			if (parseError != 0) {
 				FindDocStart();
-				reader = new XmlTextReader(streamReader);
 			}
+			reader = new XmlTextReader(streamReader);
 			
 			parseError = JErrorConstants.JE_NO_ERROR;
 			bool end = false;

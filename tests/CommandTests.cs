@@ -9,7 +9,7 @@ using Xunit;
 namespace jalroVex.jrcs.Tests
 {
 	/// <summary>
-	/// Jobs 10 to 14: commands, terminal I/O, stored output, subroutines and transactions.
+	/// Commands, terminal I/O, stored output, subroutines and transactions.
 	/// </summary>
 	public class CommandTests
 	{

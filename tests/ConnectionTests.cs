@@ -7,7 +7,7 @@ using Xunit;
 namespace jalroVex.jrcs.Tests
 {
 	/// <summary>
-	/// Jobs 1 to 4 and 16: signing in and out, encryption, server facts, conversions, timeout.
+	/// Signing in and out, encryption, server facts, conversions, timeout.
 	/// </summary>
 	public class ConnectionTests
 	{

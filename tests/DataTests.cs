@@ -8,7 +8,7 @@ using Xunit;
 namespace jalroVex.jrcs.Tests
 {
 	/// <summary>
-	/// Jobs 5 to 9 and 15: records, named fields, locks, select lists, indexes and common.
+	/// Records, named fields, locks, select lists, indexes and common.
 	/// </summary>
 	public class DataTests
 	{

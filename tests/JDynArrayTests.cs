@@ -6,7 +6,7 @@ using Xunit;
 namespace jalroVex.jrcs.Tests
 {
 	/// <summary>
-	/// Jobs 17 to 20: dynamic arrays. In the texts below ^ stands for an attribute mark, ] for a
+	/// Dynamic arrays. In the texts below ^ stands for an attribute mark, ] for a
 	/// value mark and \ for a subvalue mark.
 	/// </summary>
 	public class JDynArrayTests

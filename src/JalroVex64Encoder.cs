@@ -101,7 +101,7 @@ namespace jalroVex.jrcs
 			}
 			
 			byte[] result = new byte[dest];
-			System.Array.Copy((System.Array) (target), 0, (System.Array) (result), 0, dest);
+			System.Array.Copy(target, 0, result, 0, dest);
 			return result;
 		}
 		

@@ -93,7 +93,7 @@ namespace jalroVex.jrcs
 					JRequest req = new JRequest(JRequestType.RQT_REQUEST,"at_end",handle);
 					JReply rpl = conn.GetConnector().ExecuteRequest(req,1);
 					// Only a reply of 1 means the end was reached; any other value reads as false.
-					return rpl[0].GetInt() == 1 ? true : false;
+					return rpl[0].GetInt() == 1;
 				}
 				catch(JException e)
 				{

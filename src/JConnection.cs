@@ -481,9 +481,8 @@ namespace jalroVex.jrcs
 					request.AddParm(new JParm(name, charEnc));
 				}
 				JReply reply = GetConnector().ExecuteRequest(request, 1);
-				int passHandle = reply[0].GetInt();	
-				JCommon newCommon = new JCommon(passHandle, numVars, this);
-				return newCommon;
+				int commonHandle = reply[0].GetInt();	
+				return new JCommon(commonHandle, numVars, this);
 			}
 			catch (JException ex)
 			{
@@ -758,8 +757,7 @@ namespace jalroVex.jrcs
 				request.AddParm(new JParm(name, charEnc));
 				JReply reply = GetConnector().ExecuteRequest(request, 1);
 				int listHandle = reply[0].GetInt();
-				JSelectList newList = new JSelectList(listHandle, false, this);
-				return newList;
+				return new JSelectList(listHandle, false, this);
 			}
 			catch (JException ex)
 			{
@@ -801,8 +799,7 @@ namespace jalroVex.jrcs
 				{
 					JRequest request = new JRequest(JRequestType.RQT_REQUEST, "get_version", 0);
 					JReply reply = GetConnector().ExecuteRequest(request, 1);
-					string verStr = reply[0].GetString();
-					return new JDynArray(verStr);
+					return new JDynArray(reply[0].GetString());
 					
 				}
 				catch (JException ex)
@@ -867,9 +864,8 @@ namespace jalroVex.jrcs
 				request.AddParm(new JParm(fileName, 
                     JEncoding.ET_ESCAPED, charEnc));
 				JReply reply = GetConnector().ExecuteRequest(request, 1);
-				int passHandle = reply[0].GetInt();	
-				JFile newFile = new JFile(passHandle, fileName, this);
-				return newFile;
+				int fileHandle = reply[0].GetInt();	
+				return new JFile(fileHandle, fileName, this);
 			}
 			catch (JException ex)
 			{
@@ -895,7 +891,7 @@ namespace jalroVex.jrcs
 			{
 				JRequest request = new JRequest(JRequestType.RQT_REQUEST, 
                     "start_transaction", 0);
-				request.AddParm(new JParm(sync == true ? 1 : 0, charEnc));
+				request.AddParm(new JParm(sync ? 1 : 0, charEnc));
 				request.AddParm(new JParm(transText, charEnc));
 				GetConnector().ExecuteRequest(request, 0);
 			}

@@ -1334,7 +1334,6 @@ namespace jalroVex.jrcs
 					mult = 1;
 				}
 				float objFloatVal = 0F;
-				float val = floatVal;
 				if (obj is Index) 
 				{
 					try 
@@ -1350,11 +1349,11 @@ namespace jalroVex.jrcs
 				{
 					return mult * order;
 				}
-				if (objFloatVal == val) 
+				if (objFloatVal == floatVal) 
 				{
 					return 0;
 				}
-				if (objFloatVal > val) 
+				if (objFloatVal > floatVal) 
 				{
 					return mult * order;
 				}
@@ -1392,7 +1391,6 @@ namespace jalroVex.jrcs
 					mult = 1;
 				}
 				string str;
-				string val = strVal;
 				// A nested vector is compared by its first leaf entry; a null leaf sorts before
 				// any value in the chosen direction.
 				for (;;) 
@@ -1413,7 +1411,7 @@ namespace jalroVex.jrcs
 					break;
 				}
 				str = ((Index)obj).GetString();
-				return mult * order * String.Compare(str, val, ci);
+				return mult * order * String.Compare(str, strVal, ci);
 			}
 		}
 		internal class StringRightComparator : IComparer 
@@ -1447,7 +1445,6 @@ namespace jalroVex.jrcs
 					mult = 1;
 				}
 				string str;
-				string val = strVal;
 				for (;;) 
 				{
 					if (obj is ArrayList) 
@@ -1468,17 +1465,17 @@ namespace jalroVex.jrcs
 				str = ((Index)obj).GetString();
 				// Right-aligned order compares length first, so a longer entry is greater; equal
 				// lengths fall back to string comparison.
-				if (str.Length > val.Length)
+				if (str.Length > strVal.Length)
 				{
 					return mult * order;
 				}
-				else if (val.Length > str.Length)
+				else if (strVal.Length > str.Length)
 				{
 					return - mult * order;
 				}
 				else
 				{
-					return mult * order * String.Compare(str, val, ci);
+					return mult * order * String.Compare(str, strVal, ci);
 				}
 			}
 		}

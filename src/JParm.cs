@@ -158,10 +158,7 @@ namespace jalroVex.jrcs
 			
 			try
 			{
-				int val = Int32.Parse(str);
-				
-				return val;
-				
+				return Int32.Parse(str);
 			}
 			catch(Exception)
 			{	

@@ -1101,7 +1101,7 @@ namespace jalroVex.jrcs
 			try
 			{
 				JRequest request = new JRequest(JRequestType.RQT_REQUEST, "execute_and_store", 0);
-				request.AddParm(new JParm((int)flags & 7 | 1, charEnc));	
+				request.AddParm(new JParm((int)flags & 7 | (int)JExecFlags.EXEC_GET_CAPTURE, charEnc));	
 				request.AddParm(new JParm(command, charEnc));
 				if (passList != null)
 				{

@@ -264,7 +264,7 @@ namespace jalroVex.jrcs
 		
    				// Bytes 252 to 254 become chars 252 to 254 directly, since a multibyte byteEnc
    				// could otherwise merge them into surrounding text.
-   				if(ch < 252 || ch > 254)
+   				if(ch < JDynArray.SVM || ch > JDynArray.AM)
 					continue;
 				int count = x - start;
 				if(count > 0)
@@ -310,7 +310,7 @@ namespace jalroVex.jrcs
 				char ch = chars[x];
 				// Marks are kept apart from text so byteEnc cannot expand them to more than one
 				// byte.
-				if(ch < 252 || ch > 254)
+				if(ch < JDynArray.SVM || ch > JDynArray.AM)
 					continue;
 				markCount++;
 				int count = x - start;

@@ -974,12 +974,12 @@ namespace jalroVex.jrcs
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <param name="flags">Describes the output wanted
 		/// from the execution.
 		/// </param>
 		/// <param name="passList">A <see cref="JSelectList"/> object that may be used by the command.</param>
-		/// <returns>A <see cref="ExecuteResults"/> object containing
+		/// <returns>A <see cref="JExecuteResults"/> object containing
 		/// the required output, or <c>null</c> if not exit code, capture buffer, or return string 
 		/// was specified in the <c>flags</c> parameter, NB not <c>JExecFlags.EXEC_DEFAULT</c>.
 		/// </returns>
@@ -1040,7 +1040,7 @@ namespace jalroVex.jrcs
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <param name="flags">Describes the output wanted
 		/// from the execution.
 		/// </param>
@@ -1060,11 +1060,11 @@ namespace jalroVex.jrcs
 		/// jexec output stream.  
 		/// If the command involves an ENTER prompt, the prompt is sent to the 
 		/// jexec output stream and you need to
-		/// call <see cref="SendInput(string)"/> to supply a response
+		/// implement <see cref="JIOHandler.Input"/> to supply a response
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput(string)"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <exception cref="JException">Thrown with <c>JErrorConstants.JE_CONN_NOT_ACTIVE</c>
 		/// if the connection is not open.</exception>		
 		public void Execute(string command)
@@ -1083,7 +1083,7 @@ namespace jalroVex.jrcs
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <param name="flags">Describes the output wanted
 		/// from the execution.
 		/// </param>
@@ -1155,7 +1155,7 @@ namespace jalroVex.jrcs
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <param name="flags">Describes the output wanted
 		/// from the execution.
 		/// </param>
@@ -1176,7 +1176,7 @@ namespace jalroVex.jrcs
 		/// </summary>
 		/// <param name="command">A command to execute.
 		/// <para>If there are interactive prompts, you must make sure you supply appropriate responses
-		/// using the <see cref="SendInput"/> method.</para></param>
+		/// using the <see cref="JIOHandler.Input"/> method.</para></param>
 		/// <param name="flags">Describes the output wanted
 		/// from the execution.
 		/// </param>

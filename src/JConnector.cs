@@ -81,11 +81,11 @@ namespace jalroVex.jrcs
 				{
 					throw new JException(JErrorConstants.JE_CONN_CLOSED_BY_HOST);
 				}
-				if (reply.GetType() == JReplyType.RPT_OUTPUT)
+				if (reply.GetReplyType() == JReplyType.RPT_OUTPUT)
 				{
 					ioHandler.Output(reply[0].GetString());
 				}
-				else if (reply.GetType() == JReplyType.RPT_PROMPT)
+				else if (reply.GetReplyType() == JReplyType.RPT_PROMPT)
 				{
 					// Data 1 is the longest answer the server takes, 0 for no limit.
 					JRequest answer = new JRequest(JRequestType.RQT_TERMIN, "", 0);

@@ -28,10 +28,8 @@ sealed class JReply : JMessage
 	///		<p><b>This method was added for .NET Compatibility</b></p>
 	/// </summary>
 	/// <returns></returns>
-	public JReplyType GetType()
+	public JReplyType GetReplyType()
 	{
-		// This hides Object.GetType instead of overriding it; a call through an Object reference
-		// returns the runtime Type, not the reply type.
 		return type;
 	}
 

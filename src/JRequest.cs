@@ -21,7 +21,7 @@ namespace jalroVex.jrcs
 			this.handle = handle;
 		}
 
-		public JRequestType GetType() 
+		public JRequestType GetRequestType() 
 		{
 			return type;
 		}
@@ -40,7 +40,7 @@ namespace jalroVex.jrcs
 			str.Append("<jcml src=\"client\" type=\"");
 			str.Append(type == JRequestType.RQT_REQUEST? "req" : "termin");
 			str.Append("\">\n");
-			// Only a request names the target object and command; a termination carries only data
+			// Only a request names the target object and command; terminal input carries only data
 			// elements.
 			if (type == JRequestType.RQT_REQUEST) 
 			{

@@ -105,7 +105,7 @@ namespace jalroVex.jrcs
 		/// <summary>
 		/// Whether or not the list is an index list.
 		/// </summary>
-		private bool indexVar;
+		private bool isIndex;
 
 		/// <summary>
 		/// The current index key in the list.
@@ -137,12 +137,12 @@ namespace jalroVex.jrcs
 		/// Constructor for a JSelectList.
 		/// </summary>
 		/// <param name="handle">The handle to this list.</param>
-		/// <param name="indexVar">Whether or not this list is an index list.</param>
+		/// <param name="isIndex">Whether or not this list is an index list.</param>
 		/// <param name="conn">The connection that owns this list.</param>
-		internal JSelectList(int handle, bool indexVar, JConnection conn)
+		internal JSelectList(int handle, bool isIndex, JConnection conn)
 		{
 			this.handle = handle;
-			this.indexVar = indexVar;
+			this.isIndex = isIndex;
 			this.conn = conn;
 		}
 
@@ -224,7 +224,7 @@ namespace jalroVex.jrcs
 			get
 			{
 				CheckConnection();
-				return indexVar;
+				return isIndex;
 			}
 		}
 
@@ -252,13 +252,13 @@ namespace jalroVex.jrcs
 				// The second argument is the number of reply values expected: 3 for an index list
 				// (index key, record key, VM count), 1 for a plain list.
 				JReply reply = conn.GetConnector().ExecuteRequest(request,
-					(indexVar? 3 : 1));
+					(isIndex? 3 : 1));
 
 				// Unpack the reply
 				indexKey = reply[0].GetString();
 				// For a plain list, recordKey and vmCount are not touched and keep their previous
 				// values, "" and 0 unless set earlier.
-				if( indexVar )
+				if( isIndex )
 				{
 					recordKey = reply[1].GetString();
 					vmCount = reply[2].GetInt();

@@ -127,10 +127,6 @@ namespace jalroVex.jrcs
 
 		internal JEncoder Encoder
 		{
-			get
-			{
-				return encoder;
-			}
 			set
 			{
 				encoder = value;
@@ -143,10 +139,6 @@ namespace jalroVex.jrcs
 
 		internal JIOHandler TermIOHandler
 		{
-			get
-			{
-				return ioHandler;
-			}
 			set
 			{
 				ioHandler = value;
